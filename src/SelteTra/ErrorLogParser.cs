@@ -172,4 +172,23 @@ namespace SelteTra
             return new ParsedErrorLog { CurrentBoot = currentBoot, Records = records };
         }
     }
+
+    /// <summary>The error memory as Parse reads it: the current boot count and the valid records.</summary>
+    public class ParsedErrorLog
+    {
+        public uint CurrentBoot { get; set; }
+        public List<DtcRecord> Records { get; set; } = new List<DtcRecord>();
+    }
+
+    /// <summary>One 16-byte fault record of the error memory.</summary>
+    public class DtcRecord
+    {
+        public byte Code { get; set; }
+        public byte Flags { get; set; }
+        public byte Count { get; set; }
+        public byte BootWriteCount { get; set; }
+        public uint FirstBootCnt { get; set; }
+        public uint LastBootCnt { get; set; }
+        public uint Data { get; set; }
+    }
 }

@@ -303,7 +303,7 @@ namespace SelteTra
         }
     }
 
-    public (byte Major, byte Minor)? ReadBootInfo()
+    public (byte major, byte minor)? ReadBootInfo()
     {
         if (!SendFrame(0x01))
         {

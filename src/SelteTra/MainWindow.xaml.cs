@@ -61,6 +61,9 @@ namespace SelteTra
             {
                 Settings loadedSettings = settingsLoader.LoadSettings("SelteTra.Files.SettingsFile.xml");
                 _productionNotice = loadedSettings.OneTimeProductionNotice;
+                // Shown once, over the main window, as soon as that is on screen.
+                if (_productionNotice != null)
+                    Loaded += (s, ev) => new ProductionNoticeWindow(_productionNotice.Text, _productionNotice.LockTime) { Owner = this }.ShowDialog();
                 _tokenScheme = loadedSettings.TokenScheme;
                 settingsLayoutGenerator = new DynamicLayoutGenerator(Write_Click);
                 settingsLayoutGenerator.GenerateLayout(SettingsPanel, loadedSettings.Groups, APP_ID, loadedSettings.Notices);

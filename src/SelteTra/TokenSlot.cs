@@ -17,7 +17,7 @@ namespace SelteTra
         public bool IsPaused { get; set; }
 
         /// <summary>True for a license token (Version 2).</summary>
-        public bool IsLicense => Version == TokenCodec.VERSION_LICENSE;
+        public bool IsLicense => Version == TokenCodec.VersionMulti;
 
         /// <summary>Remaining uses for a license, read from the context block; 0 if not a license.</summary>
         public int LicenseUses => IsLicense ? TokenCodec.UsesFromBlock(Context) : 0;

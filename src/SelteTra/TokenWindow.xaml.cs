@@ -874,4 +874,17 @@ namespace SelteTra
 
         private void BtnClose_Click(object sender, RoutedEventArgs e) => Close();
     }
+
+    // View model for a ListView row; public properties for WPF binding
+    class TokenRow
+    {
+        public int Slot { get; set; }
+        public string Function { get; set; }
+        public string Context { get; set; }
+        public string Uses { get; set; }
+        public Brush UsesBrush { get; set; }
+        public string State { get; set; }
+        public Brush StateBrush { get; set; }
+        public string CodeMask { get; set; }
+    }
 }
