@@ -430,21 +430,23 @@ public class DynamicLayoutGenerator
                 {
                     string text = canBox.Text.Trim();
                     uint uint32Can = 0;
+                    bool canParsed;
 
                     if (text.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
                     {
-                        uint.TryParse(text.Substring(2), NumberStyles.HexNumber, null, out uint32Can);
+                        canParsed = uint.TryParse(text.Substring(2), NumberStyles.HexNumber, null, out uint32Can);
                     }
                     else
                     {
-                        uint.TryParse(text, NumberStyles.HexNumber, null, out uint32Can);
+                        canParsed = uint.TryParse(text, NumberStyles.HexNumber, null, out uint32Can);
                     }
 
                     // CAN ID validation: 0-2047 (0x7FF) or 1048576-536870911 (0x100000 - 0x1FFFFFFF)
-                    bool canValid = uint32Can <= 0x7FF || (uint32Can >= 0x100000 && uint32Can <= 0x1FFFFFFF);
+                    bool canValid = canParsed && (uint32Can <= 0x7FF || (uint32Can >= 0x100000 && uint32Can <= 0x1FFFFFFF));
 
-                    // Reformat the display to hex
-                    canBox.Text = "0x" + uint32Can.ToString("X"); 
+                    // Reformat the display to hex; text that does not fit a uint stays as typed,
+                    // marked invalid.
+                    if (canParsed) canBox.Text = "0x" + uint32Can.ToString("X");
 
                     string errorMessage = "Invalid CAN ID.\nStandard: 0x000 - 0x7FF\nExtended: 0x00100000 - 0x1FFFFFFF";
 
@@ -1004,7 +1006,7 @@ public class DynamicLayoutGenerator
     /// <summary>
     /// The file is the ASCII header followed directly by the block from
     /// CreateSettingsDataArrayFromValues. Exceptions from SetValuesFromSettingsDataArray, including
-    /// an app ID mismatch, are not caught here.
+    /// an app ID mismatch, are shown like the other invalid files.
     /// </summary>
     public void LoadSettings()
     {
@@ -1050,8 +1052,19 @@ public class DynamicLayoutGenerator
             // Notices are silenced while values are applied. Validation runs afterwards so loaded
             // values that are out of range turn red.
             SuppressUserInteraction = true;
-            SetValuesFromSettingsDataArray(settingsDataArray);
-            SuppressUserInteraction = false;
+            try
+            {
+                SetValuesFromSettingsDataArray(settingsDataArray);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Invalid file : " + ex.Message);
+                return;
+            }
+            finally
+            {
+                SuppressUserInteraction = false;
+            }
             ValidateAllControls();
         }
     }
@@ -1447,8 +1460,14 @@ public class DynamicLayoutGenerator
         Buffer.BlockCopy(fullFileBytes, headerBytes.Length, settingsDataArray, 0, settingsDataArray.Length);
 
         SuppressUserInteraction = true;
-        SetValuesFromSettingsDataArray(settingsDataArray);
-        SuppressUserInteraction = false;
+        try
+        {
+            SetValuesFromSettingsDataArray(settingsDataArray);
+        }
+        finally
+        {
+            SuppressUserInteraction = false;
+        }
         ValidateAllControls();
     }
 

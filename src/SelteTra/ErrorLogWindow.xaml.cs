@@ -259,12 +259,21 @@ namespace SelteTra
 
             foreach (var r in rows)
             {
-                // Name and Description are quoted so that commas inside them stay in one field.
-                sb.AppendLine($"{r.Age},{r.Count},{r.PerBoot},{r.CodeHex},\"{r.Name}\",{r.FirstAge},{r.DataHex},{r.IsRecent},\"{r.Description}\"");
+                // Name and Description are quoted, with their own quotes doubled, so that commas
+                // and quotes inside them stay in one field.
+                sb.AppendLine($"{r.Age},{r.Count},{r.PerBoot},{r.CodeHex},\"{r.Name.Replace("\"", "\"\"")}\",{r.FirstAge},{r.DataHex},{r.IsRecent},\"{r.Description.Replace("\"", "\"\"")}\"");
             }
 
-            // Encoding.UTF8 writes a byte-order mark at the start of the file.
-            File.WriteAllText(dlg.FileName, sb.ToString(), Encoding.UTF8);
+            try
+            {
+                // Encoding.UTF8 writes a byte-order mark at the start of the file.
+                File.WriteAllText(dlg.FileName, sb.ToString(), Encoding.UTF8);
+            }
+            catch (Exception saveEx)
+            {
+                lblStatus.Text = "Save failed: " + saveEx.Message;
+                return;
+            }
             lblStatus.Text = "Saved to " + Path.GetFileName(dlg.FileName);
         }
 

@@ -280,6 +280,13 @@ namespace SelteTra
                 }
             }
 
+            // No accepted EOT leaves the list empty; a frame needs the command and the two CRC bytes.
+            if (response.Count < 3)
+            {
+                Log("Invalid response received.");
+                return null;
+            }
+
             var receivedCommand = response[0];
             // The CRC arrives low byte first, as BuildFrame sends it.
             var receivedCRC = (ushort)((response[response.Count - 1] << 8) | response[response.Count - 2]);

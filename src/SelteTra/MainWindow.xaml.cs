@@ -344,10 +344,12 @@ namespace SelteTra
         /// <summary>
         /// Returns true when the layout had to fill in settings the device lacked, or when reading
         /// failed. The caller then writes the complete set back so the device matches the pane.
+        /// readFailed tells the two apart.
         /// </summary>
-        private bool tryLoadCurrentSettings()
+        private bool tryLoadCurrentSettings(out bool readFailed)
         {
             bool anyNew = false;
+            readFailed = false;
             try
             {
                 log("Loading settings...");
@@ -358,12 +360,18 @@ namespace SelteTra
                 this.Dispatcher.Invoke(() =>
                 {
                     settingsLayoutGenerator.SuppressUserInteraction = true;
-                    foreach (string name in settingsLayoutGenerator.SetValuesFromSettingsDataArray(settingsData))
+                    try
                     {
-                        log($"New setting \"{name}\" set to default value.");
-                        anyNew = true;
+                        foreach (string name in settingsLayoutGenerator.SetValuesFromSettingsDataArray(settingsData))
+                        {
+                            log($"New setting \"{name}\" set to default value.");
+                            anyNew = true;
+                        }
                     }
-                    settingsLayoutGenerator.SuppressUserInteraction = false;
+                    finally
+                    {
+                        settingsLayoutGenerator.SuppressUserInteraction = false;
+                    }
                 });
             }
             catch (Exception ex)
@@ -371,6 +379,7 @@ namespace SelteTra
                 // A failed read counts as "new" so the defaults loaded below get written back over
                 // the stored data.
                 anyNew = true;
+                readFailed = true;
                 log("Could not load settings from device into settings pane:\r\n" + ex.Message);
                 MessageBox.Show("Failed to read the settings from the device.\nStored settings might be corrupt, please re-write the settings to the device.",
                     "Failed to read settings", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -413,7 +422,9 @@ namespace SelteTra
             if (restartTask)
             {
                 restartTask = false;
+                // The restarted run enables Next and Tokens itself when it completes.
                 StartTask();
+                return;
             }
             if (succes)
             {
@@ -749,7 +760,7 @@ namespace SelteTra
                     // and this counts as success.
                     successfulWrite = true;
 
-                    if (tryLoadCurrentSettings())
+                    if (tryLoadCurrentSettings(out _))
                     {
                         successfulWrite = this.Dispatcher.Invoke(() => writeSettingsToDevice());
                     }
@@ -794,7 +805,9 @@ namespace SelteTra
         {
             Task.Run(() =>
             {
-                tryLoadCurrentSettings();
+                tryLoadCurrentSettings(out bool readFailed);
+                // A failed read has already shown its own warning.
+                if (readFailed) return;
                 this.Dispatcher.Invoke(new Action(() =>
                 {
                     MessageBox.Show("Settings read from device.", "Read settings",

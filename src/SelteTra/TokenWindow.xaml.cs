@@ -167,8 +167,9 @@ namespace SelteTra
             btnDetails.IsEnabled = (selected != null && selected.IsLicense)
                 || (selected == null && _usage != null && LoadedLicense == null);
 
-            // Pausing does not touch the counters : the remaining uses stay where they are.
-            btnPause.IsEnabled = selected != null;
+            // Pausing does not touch the counters : the remaining uses stay where they are. Pause
+            // stays off while a module access has the other buttons off.
+            btnPause.IsEnabled = selected != null && btnAdd.IsEnabled;
             btnPause.Content = selected != null && selected.IsPaused ? "Resume" : "Pause";
         }
 
@@ -344,7 +345,11 @@ namespace SelteTra
             // Usage is read before LoadSlotsFromRegion because RefreshRows needs _usage to fill
             // the uses column. Swapping the order shows a stale or full count.
             await ReadUnitId();
-            await ReadUsage();
+            // Closing the window disposes _cts, which the next read takes its token from.
+            if (_cts.IsCancellationRequested) { return false; }
+            // Without the counter the uses and the delete's counter clearing are unknown, so the
+            // buttons stay off.
+            if (!await ReadUsage()) { return false; }
             await ReadAnchorSpace();
 
             LoadSlotsFromRegion();
@@ -441,19 +446,28 @@ namespace SelteTra
             return BitConverter.ToString(part).Replace("-", string.Empty);
         }
 
-        private async Task ReadUsage()
+        /// <summary>Returns false when the counter could not be read, which is not the same as
+        /// no counter.</summary>
+        private async Task<bool> ReadUsage()
         {
             CancellationToken token = _cts.Token;
             byte[]? xtra = null;
+            string? error = null;
             await Task.Run(() =>
             {
-                try { xtra = _hbl.ReadExtraData(); } catch (Exception) { xtra = null; }
+                try { xtra = _hbl.ReadExtraData(); } catch (Exception e) { error = e.Message; }
             }, token);
-            if (token.IsCancellationRequested) { return; }
+            if (token.IsCancellationRequested) { return false; }
+            if (error != null)
+            {
+                SetStatus("Could not read the license counter : " + error + " - reopen this window.");
+                return false;
+            }
 
             // A null result means no counter. Rows then show a license with all its uses left, and
             // the footer omits the counter.
             _usage = LicenseUsage.TryParse(xtra);
+            return true;
         }
 
         /// <summary>Reads the module's anchor space and shows how much of it is left.</summary>
