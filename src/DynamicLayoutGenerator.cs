@@ -217,7 +217,7 @@ public class DynamicLayoutGenerator
                             isValid = false;
                     }
 
-                    string errorMessage = $"Value out of range.\nMin: {option.MinValue ?? 0}\nMax: {option.MaxValue ?? 65535}";
+                    string errorMessage = $"Value out of range.\nMin: {option.MinValue ?? 0}\nMax: {option.MaxValue ?? ushort.MaxValue}";
                     SetValidationState(uint16Box, isValid, errorMessage, option);
                 };
 
@@ -900,7 +900,7 @@ public class DynamicLayoutGenerator
                                 if (option.MinValue.HasValue && value < option.MinValue.Value) isValid = false;
                                 if (option.MaxValue.HasValue && value > option.MaxValue.Value) isValid = false;
                             }
-                            error = $"Value out of range.\nMin: {option.MinValue ?? 0}\nMax: {option.MaxValue ?? 65535}";
+                            error = $"Value out of range.\nMin: {option.MinValue ?? 0}\nMax: {option.MaxValue ?? ushort.MaxValue}";
                             break;
 
                         case "uint32":
@@ -1023,7 +1023,7 @@ public class DynamicLayoutGenerator
 
             // Expected header
             string expectedHeader = "NORVEVO_bb_settings";
-            // The header is 20 bytes and must match the text used by SaveSettings,
+            // The header is 19 bytes and must match the text used by SaveSettings,
             // PeekAppIdFromBbsetFile and LoadSettingsFromPath.
             byte[] expectedHeaderBytes = Encoding.ASCII.GetBytes(expectedHeader);
 
@@ -1419,8 +1419,9 @@ public class DynamicLayoutGenerator
             if (!File.Exists(path)) return null;
             var headerBytes = Encoding.ASCII.GetBytes("NORVEVO_bb_settings");
             var fileInfo = new FileInfo(path);
-            // Minimum: 15 header + 2 length + 2 appID = 19
-            if (fileInfo.Length < 19) return null;
+            // A file shorter than the header is refused here; one too short for the length and
+            // app ID words fails the reads below.
+            if (fileInfo.Length < headerBytes.Length) return null;
 
             using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
             using (var br = new BinaryReader(fs))

@@ -620,7 +620,7 @@ namespace SelteTra
                 // v2 images start at 0x9D010000 and older ones at 0x9D010200. The same address is
                 // used for the CRC check both before and after flashing, so the two readings are
                 // comparable.
-                uint app_start_address = vi.IsV2 ? 0x9D010000u : 0x9D010200u;
+                uint app_start_address = vi.IsV2 ? HIDBootloader.AppImageBase : 0x9D010200u;
                 //Check the app part
                 setStatus("Verifying Firmware...");
                 ushort crc = hbl.ReadCRC(app_start_address, vi.crcSize);
@@ -645,7 +645,7 @@ namespace SelteTra
 
                     // The image size declared to the module is exactly the span the CRC
                     // loop below covers, for both the plain and the crypto image.
-                    if (vi.IsV2 && !hbl.CryptoBegin(vi, 0x9D010000u, vi.crcSize))
+                    if (vi.IsV2 && !hbl.CryptoBegin(vi, HIDBootloader.AppImageBase, vi.crcSize))
                     {
                         log("Bootloader rejected the firmware image (wrong key, format, or size).");
                         hbl.EraseFlash();
@@ -885,7 +885,7 @@ namespace SelteTra
                         && !TokenCodec.FitsBelowTokenArea(settingsArray.Length))
                     {
                         log($"WARNING : settings use {settingsArray.Length} bytes and overlap the unlock code area " +
-                            $"(starts at {512}). Stored codes will be lost.");
+                            $"(starts at {TokenCodec.TokenAreaOffset}). Stored codes will be lost.");
                     }
                     fullRegion = TokenCodec.BuildRegion(settingsArray, _settingsRegion);
 

@@ -145,10 +145,9 @@ namespace SelteTra
         private string BuildFooter()
         {
             StringBuilder sb = new StringBuilder();
-            // This 16 must match the capacity check in MergeSlot; change both together.
             sb.Append(_slots.Count == 0
-                ? $"No codes in the module. It holds up to {16}."
-                : $"{_slots.Count} of {16} slots used.");
+                ? $"No codes in the module. It holds up to {TokenCodec.MaxSlots}."
+                : $"{_slots.Count} of {TokenCodec.MaxSlots} slots used.");
             sb.Append(" Changes are stored in the module immediately.");
 
             // No license to carry the readout : still show what the module counts.
@@ -208,9 +207,9 @@ namespace SelteTra
                 return false;
             }
 
-            if (_slots.Count >= 16)
+            if (_slots.Count >= TokenCodec.MaxSlots)
             {
-                message = $"The module holds at most {16} codes. Remove one first.";
+                message = $"The module holds at most {TokenCodec.MaxSlots} codes. Remove one first.";
                 return false;
             }
 
@@ -395,7 +394,7 @@ namespace SelteTra
             if (!TokenCodec.IsValidRegion(region))
             {
                 SetStatus("Could not read the module : "
-                    + (error ?? $"got {(region == null ? 0 : region.Length)} bytes, expected {1024}"));
+                    + (error ?? $"got {(region == null ? 0 : region.Length)} bytes, expected {TokenCodec.RegionSize}"));
                 return null;
             }
 
