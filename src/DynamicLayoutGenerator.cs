@@ -1596,7 +1596,7 @@ public class DynamicLayoutGenerator
 
         // Find all files whose appID matches the loaded group
         var matchingFiles = bbsetFiles
-            .Where(p => PeekAppIdFromBbsetFile(p) == (int)_appID)
+            .Where(p => PeekAppIdFromBbsetFile(p) == _appID)
             .ToList();
 
         // A null app ID from an unreadable or foreign file never equals _appID, so such files

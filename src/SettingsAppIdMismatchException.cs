@@ -21,7 +21,7 @@ public class SettingsAppIdMismatchException : Exception
     private static string getErrorMessage(int settingsAppId, int expectedAppId)
     {
         // Example: ids 3 and 5 give "(settings app id: 3; expected 5)".
-        return string.Format("Read settings data does not match expected app id (settings app id: {0}; expected {1})", (object) settingsAppId, (object) expectedAppId);
+        return string.Format("Read settings data does not match expected app id (settings app id: {0}; expected {1})", settingsAppId, expectedAppId);
     }
 
     public SettingsAppIdMismatchException(int settingsAppId, int expectedAppId)

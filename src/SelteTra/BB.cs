@@ -33,9 +33,7 @@ internal static class BB
     public static versioninfo GetVersioninfo(string resourceName)
     {
         versioninfo vi = new versioninfo();
-        var resourcePath = resourceName;
-
-        var resourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourcePath);
+        var resourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName);
         string content;
         using (var reader = new StreamReader(resourceStream))
         {

@@ -186,7 +186,7 @@ namespace SelteTra
             Crc_index = (uint)((crc >> 12) ^ (data[j]));
             crc = (ushort)(crc_table[Crc_index & 0xF] ^ (crc << 4));
         }
-        return (ushort)(crc & 0xFFFF);
+        return crc;
     }
 
     /// <summary>
@@ -687,8 +687,7 @@ namespace SelteTra
     {
         try
         {
-            var resourcePath = resourceName;
-            using var stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(resourcePath);
+            using var stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName);
             if (stream is null)
             {
                 Log($"Resource '{resourceName}' not found.");
