@@ -1010,16 +1010,16 @@ public class DynamicLayoutGenerator
     /// </summary>
     public void LoadSettings()
     {
-        var openFolderDialog = new Microsoft.Win32.OpenFileDialog
+        var openFileDialog = new Microsoft.Win32.OpenFileDialog
         {
             AddExtension = true,
             DefaultExt = "bbset", // Set default extension
             Filter = "SeltaVio Setting Files (*.bbset)|*.bbset", // Specify .bbset files
         };
 
-        if (openFolderDialog.ShowDialog() == true)
+        if (openFileDialog.ShowDialog() == true)
         {
-            byte[] fullFileBytes = File.ReadAllBytes(openFolderDialog.FileName);
+            byte[] fullFileBytes = File.ReadAllBytes(openFileDialog.FileName);
 
             // Expected header
             string expectedHeader = "NORVEVO_bb_settings";
@@ -1494,10 +1494,10 @@ public class DynamicLayoutGenerator
             WindowStyle = WindowStyle.ToolWindow
         };
 
-        var store = new StackPanel { Margin = new Thickness(16) };
-        dialog.Content = store;
+        var contentPanel = new StackPanel { Margin = new Thickness(16) };
+        dialog.Content = contentPanel;
 
-        store.Children.Add(new TextBlock
+        contentPanel.Children.Add(new TextBlock
         {
             Text = "A settings file was found in the program folder.\n\nWould you like to apply " +
             "these settings to the interface(s)\n that you're about to update?",
@@ -1522,11 +1522,11 @@ public class DynamicLayoutGenerator
                 if (i >= 0 && i < matchingFiles.Count)
                     selectedPath = matchingFiles[i];
             };
-            store.Children.Add(listBox);
+            contentPanel.Children.Add(listBox);
         }
         else
         {
-            store.Children.Add(new TextBlock
+            contentPanel.Children.Add(new TextBlock
             {
                 Text = System.IO.Path.GetFileNameWithoutExtension(matchingFiles[0]),
                 FontWeight = FontWeights.Bold,
@@ -1534,7 +1534,7 @@ public class DynamicLayoutGenerator
             });
         }
 
-        store.Children.Add(new TextBlock
+        contentPanel.Children.Add(new TextBlock
         {
             Text = "Warning: Loading this file will overwrite the interfaces current settings.\n",
             TextWrapping = TextWrapping.Wrap,
@@ -1566,7 +1566,7 @@ public class DynamicLayoutGenerator
 
         buttonPanel.Children.Add(applyButton);
         buttonPanel.Children.Add(cancelButton);
-        store.Children.Add(buttonPanel);
+        contentPanel.Children.Add(buttonPanel);
 
         // Modal, so the method waits here until the dialog closes.
         dialog.ShowDialog();

@@ -209,12 +209,12 @@ namespace SelteTra
             var usedResponseBytes = 0;
             var latestEot = 0;
 
-            var endFlafFound = false;
+            var endFlagFound = false;
             var posEotAccepted = 0;
             try
             {
                 
-                while (!endFlafFound)
+                while (!endFlagFound)
                 {
                     var responseBytes = new byte[65];
                     // Read counts the report ID byte too, so only i - 1 bytes are payload.
@@ -245,7 +245,7 @@ namespace SelteTra
 
                         if (dleCount % 2 == 0)
                         {
-                            endFlafFound = true;
+                            endFlagFound = true;
                             posEotAccepted = eotPos;
                             break;
                         }
@@ -510,7 +510,7 @@ namespace SelteTra
     /// <summary>
     /// Padding must be non-null in both values, or SequenceEqual throws.
     /// </summary>
-    public static bool ComapareVI(AppVersionInfo VI1, AppVersionInfo VI2)
+    public static bool CompareVI(AppVersionInfo VI1, AppVersionInfo VI2)
     {
         return VI1.AppId == VI2.AppId &&
                VI1.VersionYear == VI2.VersionYear &&

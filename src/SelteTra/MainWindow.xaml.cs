@@ -28,7 +28,7 @@ namespace SelteTra
         HIDBootloader hbl;
         Task workerTask;
         CancellationTokenSource cts = new CancellationTokenSource();
-        public bool succes;
+        public bool success;
         public bool restartTask;
 
         SettingsLoader settingsLoader;
@@ -426,7 +426,7 @@ namespace SelteTra
                 StartTask();
                 return;
             }
-            if (succes)
+            if (success)
             {
                 setStatus("Done");
             }
@@ -539,7 +539,7 @@ namespace SelteTra
             try
             {
                 bool bootloader_only = false;
-                succes = false;
+                success = false;
                 hideSettingsPane();
                 // The monitor probes for the device through hbl.GetDevice.
                 var monitor = new DeviceMonitor(hbl.GetDevice);
@@ -575,7 +575,7 @@ namespace SelteTra
                 // new protocol, and the application update can continue from there.
                 if (major < 2)
                 {
-                    // After a successful bootloader update the run ends with succes still false
+                    // After a successful bootloader update the run ends with success still false
                     // and restartTask set. OnTaskCompleted then starts Program again from the top,
                     // so boot info is re-read under the new bootloader.
                     if (!UpdateBootloaderToV2(monitor, $"{major}.{minor}", token)) return;
@@ -778,7 +778,7 @@ namespace SelteTra
                 }
                 // Set only after every step has passed; OnTaskCompleted shows "Done" based on
                 // this.
-                succes = true;
+                success = true;
             }
             catch (Exception e)
             {
@@ -788,7 +788,7 @@ namespace SelteTra
                 setPB(0);
                 progressTimer?.Stop();
                 setStatus("Programming failed");
-                succes = false;
+                success = false;
             }
         }
 
@@ -862,7 +862,7 @@ namespace SelteTra
                     // The write is refused when the attached module's version info differs from
                     // what Program read after flashing.
                     HIDBootloader.AppVersionInfo vi_on_module = hbl.ReadVersionInfo();
-                    if (!HIDBootloader.ComapareVI(programmedVI, vi_on_module))
+                    if (!HIDBootloader.CompareVI(programmedVI, vi_on_module))
                         throw new Exception("Interface changed.");
 
                     byte[] fullRegion;
